@@ -36,6 +36,23 @@ namespace EchoWrite
             // Subscribe to recording progress
             _appController.RecordingProgressChanged += AppController_RecordingProgressChanged;
 
+            // Setup combo box options
+            TargetLanguageSelector.ItemsSource = new List<string>
+            {
+                "English", "French", "Spanish", "German", "Italian", 
+                "Portuguese", "Dutch", "Russian", "Chinese", "Japanese", "Korean"
+            };
+
+            TranscriptionModelSelector.ItemsSource = new List<string>
+            {
+                "whisper-1", "gpt-4o-transcribe", "gpt-4o-mini-transcribe"
+            };
+
+            TranslationModelSelector.ItemsSource = new List<string>
+            {
+                "gpt-5", "gpt-5-mini", "gpt-5-nano", "gpt-4o"
+            };
+
             // Load initial configuration
             LoadConfigToUI();
             
@@ -122,23 +139,6 @@ namespace EchoWrite
             RecordStartShortcutButton.Click += (s, e) => StartRecordingShortcut(RecordStartShortcutButton, StartShortcutTextBox);
             RecordStopShortcutButton.Click += (s, e) => StartRecordingShortcut(RecordStopShortcutButton, StopShortcutTextBox);
             RecordTranslateShortcutButton.Click += (s, e) => StartRecordingShortcut(RecordTranslateShortcutButton, TranslateShortcutTextBox);
-
-            // Setup combo box options
-            TargetLanguageSelector.ItemsSource = new List<string>
-            {
-                "English", "French", "Spanish", "German", "Italian", 
-                "Portuguese", "Dutch", "Russian", "Chinese", "Japanese", "Korean"
-            };
-
-            TranscriptionModelSelector.ItemsSource = new List<string>
-            {
-                "whisper-1", "gpt-4o-transcribe", "gpt-4o-mini-transcribe"
-            };
-
-            TranslationModelSelector.ItemsSource = new List<string>
-            {
-                "gpt-5", "gpt-5-mini", "gpt-5-nano", "gpt-4o"
-            };
 
             // Activation checkbox
             ApplicationActiveCheckbox.Checked += (s, e) => ToggleApplicationActive();

@@ -89,54 +89,7 @@ namespace EchoWrite
             string url = BaseUrl + filename;
             string destinationPath = GetModelPath(type);
             
-            Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
-
-            try
-            {
-                using (var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
-                {
-                    response.EnsureSuccessStatusCode();
-
-                    var totalBytes = response.Content.Headers.ContentLength;
-
-                    using (var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken))
-                    using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
-                    {
-                        var totalRead = 0L;
-                        var buffer = new byte[8192];
-                        var isMoreToRead = true;
-
-                        do
-                        {
-                            var read = await contentStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
-                            if (read == 0)
-                            {
-                                isMoreToRead = false;
-                            }
-                            else
-                            {
-                                await fileStream.WriteAsync(buffer, 0, read, cancellationToken);
-                                totalRead += read;
-
-                                if (totalBytes.HasValue)
-                                {
-                                    progress?.Report((double)totalRead / totalBytes.Value * 100);
-                                }
-                            }
-                        }
-                        while (isMoreToRead);
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // Clean up partial file
-                if (File.Exists(destinationPath))
-                {
-                    try { File.Delete(destinationPath); } catch { }
-                }
-                throw;
-            }
+            await Utilities.DownloadFileAsync(_httpClient, url, destinationPath, progress, cancellationToken);
         }
 
         public long GetLocalModelSize(string modelType)
@@ -172,24 +125,7 @@ namespace EchoWrite
              
              string url = BaseUrl + filename;
              
-             try
-             {
-                 using (var request = new HttpRequestMessage(HttpMethod.Head, url))
-                 {
-                     using (var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
-                     {
-                         if (response.IsSuccessStatusCode && response.Content.Headers.ContentLength.HasValue)
-                         {
-                             return response.Content.Headers.ContentLength.Value;
-                         }
-                     }
-                 }
-             }
-             catch
-             {
-                 // Ignore errors, return 0
-             }
-             return 0;
+             return await Utilities.GetRemoteFileSizeAsync(_httpClient, url);
         }
 
         public bool DeleteModel(string modelType)

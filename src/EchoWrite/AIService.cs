@@ -7,18 +7,17 @@ using System.IO;
 
 namespace EchoWrite
 {
-    public interface ITextProcessor
-    {
-        Task<string> TranslateTextAsync(string text, string targetLanguage);
-        Task<string> ProcessCustomPromptAsync(string text, string prompt);
-    }
-
     public class OpenAITextProcessor : ITextProcessor
     {
         private readonly HttpClient _httpClient;
         private readonly string _model;
         private readonly string _logFilePath;
         private const string ChatCompletionApiUrl = "https://api.openai.com/v1/chat/completions";
+
+        /// <summary>
+        /// Appended to a custom prompt so that only the result comes back.
+        /// </summary>
+        internal const string NoPreambleInstruction = "\n\nIMPORTANT: Return ONLY the result of the task. Do not include any conversational text like 'Here is the summary:' or 'Sure!'.";
 
         public OpenAITextProcessor(string apiKey, string model = "gpt-4o-mini")
         {
@@ -115,7 +114,7 @@ namespace EchoWrite
                 }
 
                 // Enforce no preamble
-                string systemPrompt = prompt + "\n\nIMPORTANT: Return ONLY the result of the task. Do not include any conversational text like 'Here is the summary:' or 'Sure!'.";
+                string systemPrompt = prompt + NoPreambleInstruction;
 
                 var payload = new
                 {

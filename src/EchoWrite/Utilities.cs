@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Net.Http;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace EchoWrite
@@ -39,6 +43,86 @@ namespace EchoWrite
                 order++;
             }
             return String.Format("{0:n1} {1}", size, sizes[order]);
+        }
+
+        /// <summary>
+        /// Streams a file from the given address to disk, reporting percent progress; a partial file is deleted on failure or cancellation.
+        /// </summary>
+        public static async Task DownloadFileAsync(HttpClient httpClient, string url, string destinationPath, IProgress<double>? progress, CancellationToken cancellationToken)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
+
+            try
+            {
+                using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+                {
+                    response.EnsureSuccessStatusCode();
+
+                    var totalBytes = response.Content.Headers.ContentLength;
+
+                    using (var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken))
+                    using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
+                    {
+                        var totalRead = 0L;
+                        var buffer = new byte[8192];
+                        var isMoreToRead = true;
+
+                        do
+                        {
+                            var read = await contentStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                            if (read == 0)
+                            {
+                                isMoreToRead = false;
+                            }
+                            else
+                            {
+                                await fileStream.WriteAsync(buffer, 0, read, cancellationToken);
+                                totalRead += read;
+
+                                if (totalBytes.HasValue)
+                                {
+                                    progress?.Report((double)totalRead / totalBytes.Value * 100);
+                                }
+                            }
+                        }
+                        while (isMoreToRead);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Clean up partial file
+                if (File.Exists(destinationPath))
+                {
+                    try { File.Delete(destinationPath); } catch { }
+                }
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Returns the size of a remote file from a HEAD request, or 0 when it is unknown.
+        /// </summary>
+        public static async Task<long> GetRemoteFileSizeAsync(HttpClient httpClient, string url)
+        {
+            try
+            {
+                using (var request = new HttpRequestMessage(HttpMethod.Head, url))
+                {
+                    using (var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+                    {
+                        if (response.IsSuccessStatusCode && response.Content.Headers.ContentLength.HasValue)
+                        {
+                            return response.Content.Headers.ContentLength.Value;
+                        }
+                    }
+                }
+            }
+            catch
+            {
+                // Ignore errors, return 0
+            }
+            return 0;
         }
         
         /// <summary>
