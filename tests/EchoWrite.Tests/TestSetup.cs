@@ -22,7 +22,7 @@ namespace EchoWrite.Tests
         internal static void PointLocalAppDataAtTemp()
         {
             // On Linux, .NET takes LocalApplicationData from XDG_DATA_HOME
-            Directory.CreateDirectory(DataHome);
+            Directory.CreateDirectory(AppFolder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         }
 
