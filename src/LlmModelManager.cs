@@ -157,20 +157,7 @@ namespace EchoWrite
         /// </summary>
         public bool DeleteModel(string modelKey)
         {
-            try
-            {
-                string path = GetModelPath(modelKey);
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                    return true;
-                }
-            }
-            catch
-            {
-                // Ignore errors
-            }
-            return false;
+            return Utilities.DeleteFile(GetModelPath(modelKey));
         }
     }
 

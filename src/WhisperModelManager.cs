@@ -130,20 +130,7 @@ namespace EchoWrite
 
         public bool DeleteModel(string modelType)
         {
-            try
-            {
-                string path = GetModelPath(modelType);
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                    return true;
-                }
-            }
-            catch
-            {
-                // Ignore errors
-            }
-            return false;
+            return Utilities.DeleteFile(GetModelPath(modelType));
         }
 
         public string GetModelsFolderPath()

@@ -124,6 +124,26 @@ namespace EchoWrite
             }
             return 0;
         }
+
+        /// <summary>
+        /// Deletes a file; false when it wasn't there or couldn't be deleted.
+        /// </summary>
+        public static bool DeleteFile(string path)
+        {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                    return true;
+                }
+            }
+            catch
+            {
+                // Ignore errors
+            }
+            return false;
+        }
         
         /// <summary>
         /// Sets up or removes the application from Windows startup
