@@ -230,8 +230,11 @@ namespace EchoWrite
                     return;
                 }
                 
+                // With Alt held (and no Ctrl), WPF reports the key as Key.System
+                Key pressedKey = e.Key == Key.System ? e.SystemKey : e.Key;
+
                 // Ignore modifier keys by themselves
-                if (IsModifierKey(e.Key))
+                if (IsModifierKey(pressedKey))
                 {
                     return;
                 }
@@ -241,7 +244,7 @@ namespace EchoWrite
                 bool hasShift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
                 
                 // Build the shortcut string
-                string key = ConvertKeyToString(e.Key);
+                string key = ConvertKeyToString(pressedKey);
                 string shortcutString = "";
                 
                 if (hasCtrl) shortcutString += "Ctrl+";

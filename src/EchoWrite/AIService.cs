@@ -72,7 +72,7 @@ namespace EchoWrite
                 using (JsonDocument doc = JsonDocument.Parse(responseString))
                 {
                     var root = doc.RootElement;
-                    string translatedText = string.Empty;
+                    string translatedText = null;
                     
                     if (root.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
                     {
@@ -140,7 +140,7 @@ namespace EchoWrite
                 using (JsonDocument doc = JsonDocument.Parse(responseString))
                 {
                     var root = doc.RootElement;
-                    string resultText = string.Empty;
+                    string resultText = null;
                     
                     if (root.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
                     {

@@ -985,6 +985,7 @@ namespace EchoWrite
                         LogMessage($"❌ ERROR IN TRANSCRIPTION: {ex.GetType().Name} - {ex.Message}");
                         LogMessage($"Stack trace: {ex.StackTrace}");
                         OnStatusChanged("Transcription Error");
+                        SwitchOverlayToStatus("Transcription Error");
                         
                         // Show error for 3 seconds before the overlay is hidden
                         await Task.Delay(3000);

@@ -65,10 +65,12 @@ namespace EchoWrite
             {
                 _waveIn.DeviceNumber = _deviceNumber.Value;
             }
-            _writer = new WaveFileWriter(AudioFilePath, _waveIn.WaveFormat);
             _waveIn.DataAvailable += (s, e) => _writer.Write(e.Buffer, 0, e.BytesRecorded);
             _waveIn.RecordingStopped += WaveIn_RecordingStopped;
             _waveIn.StartRecording();
+            // Opened once the device has started, so that one that fails to open leaves no file locked;
+            // the first buffer comes a buffer's length later
+            _writer = new WaveFileWriter(AudioFilePath, _waveIn.WaveFormat);
 
             _startTime = DateTime.Now;
             IsRecording = true;
