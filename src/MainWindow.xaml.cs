@@ -801,8 +801,7 @@ namespace EchoWrite
 
         private void UpdateProviderVisibility()
         {
-            bool isLocal = ProviderLocal.IsChecked == true;
-            bool isLocalWhisper = isLocal;
+            bool isLocalWhisper = ProviderLocal.IsChecked == true;
             bool isLlmLocal = LlmProviderLocal != null && LlmProviderLocal.IsChecked == true;
             
             // API Key panel visible if either Transcription OR LLM uses OpenAI

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using EchoWrite;
 
 namespace EchoWrite
 {
@@ -826,8 +825,7 @@ namespace EchoWrite
                                 }
                                 else
                                 {
-                                    string translatedText = await _textProcessor.TranslateTextAsync(finalText, targetLang);
-                                    finalText = translatedText;
+                                    finalText = await _textProcessor.TranslateTextAsync(finalText, targetLang);
                                 }
                                 LogMessage($"📄 TRANSLATED TEXT: \"{finalText}\"");
                             }
@@ -858,8 +856,7 @@ namespace EchoWrite
                                     }
                                     else
                                     {
-                                        string processedText = await _textProcessor.ProcessCustomPromptAsync(finalText, activePrompt.Prompt);
-                                        finalText = processedText;
+                                        finalText = await _textProcessor.ProcessCustomPromptAsync(finalText, activePrompt.Prompt);
                                     }
                                     LogMessage($"📄 PROCESSED TEXT: \"{finalText}\"");
                                 }
@@ -897,8 +894,7 @@ namespace EchoWrite
                             }
                         }
                         
-                        IntPtr windowHandle = pasteWindow;
-                        LogMessage($"🎯 Target window for paste: {windowHandle}");
+                        LogMessage($"🎯 Target window for paste: {pasteWindow}");
 
                         // Copy to clipboard using Windows Forms, falling back to WPF
                         try
@@ -952,7 +948,7 @@ namespace EchoWrite
                             // Add small delay after clipboard operation
                             await Task.Delay(300);
                             LogMessage("⌨️ Attempting to paste text...");
-                            await PasteTextToActiveWindow(windowHandle, finalText);
+                            await PasteTextToActiveWindow(pasteWindow, finalText);
                             LogMessage("✅ Paste operation completed");
                         }
                         catch (Exception pasteEx)

@@ -52,7 +52,7 @@ namespace EchoWrite
         /// </summary>
         public void SetMicrophone(string id)
         {
-            _deviceNumber = int.TryParse(id, out int deviceNumber) ? deviceNumber : (int?)null;
+            _deviceNumber = int.TryParse(id, out int deviceNumber) ? deviceNumber : null;
         }
 
         /// <summary>

@@ -155,12 +155,6 @@ namespace EchoWrite
                     string result = string.Empty;
                     try
                     {
-                        var options = new JsonSerializerOptions 
-                        { 
-                            PropertyNameCaseInsensitive = true,
-                            WriteIndented = true
-                        };
-                        
                         using (JsonDocument doc = JsonDocument.Parse(jsonResponse))
                         {
                             var root = doc.RootElement;
