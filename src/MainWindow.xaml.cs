@@ -50,7 +50,7 @@ namespace EchoWrite
 
             TranslationModelSelector.ItemsSource = new List<string>
             {
-                "gpt-5", "gpt-5-mini", "gpt-5-nano", "gpt-4o"
+                "gpt-5", "gpt-5-mini", "gpt-5-nano", "gpt-4o", "gpt-4o-mini"
             };
 
             // Load initial configuration
@@ -196,7 +196,10 @@ namespace EchoWrite
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                     _appController.LicenseManager.GetPurchaseUrl()) { UseShellExecute = true });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error opening the purchase page: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -627,7 +630,7 @@ namespace EchoWrite
                             }
                         }
                     }
-                    else if (MicrophoneSelector.Items.Count > 0)
+                    if (MicrophoneSelector.SelectedIndex == -1)
                     {
                         MicrophoneSelector.SelectedIndex = 0;
                     }

@@ -905,7 +905,7 @@ namespace EchoWrite
                             bool clipboardSetSuccessfully = false;
                             try
                             {
-                                System.Windows.Forms.Clipboard.SetText(finalText);
+                                Application.Current.Dispatcher.Invoke(() => System.Windows.Forms.Clipboard.SetText(finalText));
                                 LogMessage($"✅ Text copied to clipboard using Windows Forms");
                                 clipboardSetSuccessfully = true;
                             }
@@ -981,7 +981,7 @@ namespace EchoWrite
                         LogMessage($"❌ ERROR IN TRANSCRIPTION: {ex.GetType().Name} - {ex.Message}");
                         LogMessage($"Stack trace: {ex.StackTrace}");
                         OnStatusChanged("Transcription Error");
-                        SwitchOverlayToStatus("Transcription Error");
+                        Application.Current.Dispatcher.Invoke(() => _recordingOverlay?.SwitchToErrorMode("Transcription Error"));
                         
                         // Show error for 3 seconds before the overlay is hidden
                         await Task.Delay(3000);
@@ -1068,12 +1068,12 @@ namespace EchoWrite
                 // Verify clipboard content before paste
                 try 
                 {
-                    var clipboardText = System.Windows.Forms.Clipboard.GetText();
+                    var clipboardText = Application.Current.Dispatcher.Invoke(() => System.Windows.Forms.Clipboard.GetText());
                     if (clipboardText != text)
                     {
                         LogMessage($"WARNING: Clipboard content doesn't match! Expected length: {text.Length}, Actual length: {clipboardText.Length}");
                         // Re-copy the text to ensure it's in clipboard before pasting
-                        System.Windows.Forms.Clipboard.SetText(text);
+                        Application.Current.Dispatcher.Invoke(() => System.Windows.Forms.Clipboard.SetText(text));
                         await Task.Delay(200);
                     }
                     else
@@ -1172,7 +1172,7 @@ namespace EchoWrite
                 // Last resort: Check if text is in clipboard at least
                 try
                 {
-                    var finalClipboardText = System.Windows.Forms.Clipboard.GetText();
+                    var finalClipboardText = Application.Current.Dispatcher.Invoke(() => System.Windows.Forms.Clipboard.GetText());
                     LogMessage($"Final clipboard content length: {finalClipboardText.Length}");
                     LogMessage($"Final clipboard content preview: {finalClipboardText.Substring(0, Math.Min(50, finalClipboardText.Length))}...");
                     LogMessage($"Final foreground window: {GetForegroundWindow()}");

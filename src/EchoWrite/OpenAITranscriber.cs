@@ -65,6 +65,10 @@ namespace EchoWrite
 
                 // For OpenAI, convert the WAV to MP3 format
                 string mp3FilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(audioFilePath) + ".mp3");
+                if (string.Equals(Path.GetFullPath(audioFilePath), mp3FilePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    mp3FilePath = Path.ChangeExtension(mp3FilePath, ".copy.mp3");
+                }
                 LogMessage($"MP3 output path: {mp3FilePath}");
                 
                 if (Path.GetExtension(audioFilePath).ToLower() == ".mp3")

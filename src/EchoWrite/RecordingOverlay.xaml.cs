@@ -63,7 +63,7 @@ namespace EchoWrite
         private void UpdateElapsedTime()
         {
             TimeSpan elapsed = DateTime.Now - _recordingStartTime;
-            RecordingTimeText.Text = $"{elapsed.Minutes:00}:{elapsed.Seconds:00}";
+            RecordingTimeText.Text = $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
         }
         
         /// <summary>
@@ -71,7 +71,7 @@ namespace EchoWrite
         /// </summary>
         public void UpdateElapsedTime(TimeSpan elapsed)
         {
-            RecordingTimeText.Text = $"{elapsed.Minutes:00}:{elapsed.Seconds:00}";
+            RecordingTimeText.Text = $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
         }
         
         /// <summary>
@@ -89,6 +89,7 @@ namespace EchoWrite
             // Show transcription loader and text
             TranscriptionLoaderGrid.Visibility = Visibility.Visible;
             TranscriptionText.Visibility = Visibility.Visible;
+            TranscriptionText.Text = string.Empty;
             
             // Update status text
             StatusText.Text = "Transcribing";
